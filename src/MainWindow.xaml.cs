@@ -35,11 +35,19 @@ namespace FenlaRio
                 versionText.Content = "Version: " + versionFile.Split('/')[1];
                 // get info
                 WebClient web = new WebClient();
-                string s = web.DownloadString(serverSite + "patches/" + versionFile.Split('/')[0] + "/info.txt");
-                nameText.Content = s.Split(',')[0];
-                detailText.Text = s.Split(',')[1];
-                mainWindow.Title = nameText.Content + " Updater";
-                statusText.Content = "Connected to the patcher server.";
+                try
+                {
+                    string s = web.DownloadString(serverSite + "patches/" + versionFile.Split('/')[0] + "/info.txt");
+                    nameText.Content = s.Split(',')[0];
+                    detailText.Text = s.Split(',')[1];
+                    mainWindow.Title = nameText.Content + " Updater";
+                    statusText.Content = "Connected to the patcher server.";
+                }
+                catch (WebException)
+                {
+                    statusText.Content = "Failed connected to the patcher server.";
+                    updateButton.IsEnabled = false;
+                }
             }
             else
             {
@@ -61,7 +69,7 @@ namespace FenlaRio
 
             if (isChecked == false)
             {
-                if (s.Equals("latest") == false)
+                if (s.Trim().Equals("latest") == false)
                 {
                     MessageBox.Show(s, "New update avaible~!!");
                     isChecked = true;
@@ -115,8 +123,18 @@ namespace FenlaRio
         }
         void DownloadCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            extractFile();
-            runPatchProgram();
+            if (e.Error != null)
+            {
+                updateStatus("Failed to download patch file.");
+                updateButton.Content = "Check for updates";
+                isChecked = false;
+                updateButton.IsEnabled = true;
+            }
+            else
+            {
+                extractFile();
+                runPatchProgram();
+            }
             progressBar.Visibility = Visibility.Hidden;
         }
         void extractFile()
@@ -125,7 +143,7 @@ namespace FenlaRio
             string neededfiles;
             WebClient web = new WebClient();
             neededfiles = web.DownloadString(serverSite + "patches/" + versionFile + "/filelist.txt");
-            string[] lines = neededfiles.Split('\n');
+            string[] lines = neededfiles.Split('\r', '\n');
             for (int i = 0; i < lines.Length; i++)
             {
                 checkAndDelete(lines[i]);
@@ -147,9 +165,9 @@ namespace FenlaRio
                     RedirectStandardError = true,
                     RedirectStandardOutput = true
                 });
-                proc.WaitForExit();
+                proc.BeginErrorReadLine();
                 proc.StandardOutput.ReadToEnd();
-                proc.StandardError.ReadToEnd();
+                proc.WaitForExit();
 
             }
             //delete patch file and batch file
